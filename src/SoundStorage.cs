@@ -48,12 +48,12 @@ namespace SoundPPCLibray
 			if (sounds.ContainsKey(id))
 				return;
 
-			// CodeBase gives the assembly path. Everything before the last backslash is its
-			// folder, and the sound files are expected there.
-			string filepath = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
-			int lastIndex = filepath.LastIndexOf("\\");
+			// CodeBase is the assembly's URI. Everything in its local path before the last
+			// directory separator is its folder, and the sound files are expected there.
+			string filepath = new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
+			int lastIndex = filepath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 			filepath = filepath.Substring(0, lastIndex);
-			System.IO.StreamReader sr = new System.IO.StreamReader(filepath + "\\" + filename);
+			System.IO.StreamReader sr = new System.IO.StreamReader(System.IO.Path.Combine(filepath, filename));
 
 			// The reader takes over the stream. An invalid file makes the constructor close the
 			// stream and throw, and nothing is added.
