@@ -704,9 +704,9 @@ namespace SoundPPCLibray
 				if (readbytes > 0)
 				{
 					int *pint = (int *)waveHdr.ToPointer();
-					// Offset 8 is dwBufferLength and offset 16 is dwFlags. Only the filled part is
+					// Offset 4 is dwBufferLength and offset 16 is dwFlags. Only the filled part is
 					// played, and WHDR_DONE is cleared before the header is written.
-					int *pbufferLength = pint + 2;
+					int *pbufferLength = pint + 1;
 					*pbufferLength = readbytes;
 					int *pflags = pint + 4;
 					*pflags = *pflags & ~MyWaveOut.WHDR_DONE;

@@ -115,7 +115,8 @@ namespace SoundPPCLibray.Tests
 				Assert.True(player.Play(sound));
 				Assert.True(player.Wait(sound));
 			});
-			Assert.Equal(samples, played.Take(samples.Length));
+			// Exactly the sound, though its length is no multiple of the buffer.
+			Assert.Equal(samples, played);
 		}
 
 		[Fact]
@@ -175,7 +176,7 @@ namespace SoundPPCLibray.Tests
 					player.Play(sound);
 					player.Wait(sound);
 				});
-				Assert.Equal(samples.SelectMany(b => new byte[] { b, b }), played.Take(2 * samples.Length));
+				Assert.Equal(samples.SelectMany(b => new byte[] { b, b }), played);
 
 				Environment.SetEnvironmentVariable("WAVEOUT_FORMAT", "1:8000:8");
 				Device(player => Assert.False(player.HasSoundHandle));
