@@ -187,7 +187,7 @@ namespace SoundPPCLibray
 			}
 
 			// Add the sound to the mixer and start playing.
-			AddSound(reader);
+			AddSound(reader, sound.IsAutoRepeat);
 
 			return true;
 		}
@@ -339,7 +339,7 @@ namespace SoundPPCLibray
 			return false;
 		}
 
-		private void AddSound(MySoundReader reader)
+		private void AddSound(MySoundReader reader, bool repeat)
 		{
 			lock (myPlayingSounds.SyncRoot)
 			{
@@ -351,6 +351,7 @@ namespace SoundPPCLibray
 					}
 				}
 				MySoundData newSoundData = new MySoundData(reader);
+				newSoundData.mRepeat = repeat;
 				myPlayingSounds.Add(newSoundData);
 				if (myMixerEvent != null)
 				{
@@ -683,8 +684,6 @@ namespace SoundPPCLibray
 						}
 					}
 
-					// mRepeat is never set from MySound.IsAutoRepeat here, so a finished sound is
-					// removed unless something else sets it.
 					if (soundData.myOffset >= soundData.mySize)
 					{
 						if (soundData.mRepeat)

@@ -120,6 +120,28 @@ namespace SoundPPCLibray.Tests
 		}
 
 		[Fact]
+		public void AutoRepeatPlaysTheSoundOverAndOverUntilStop()
+		{
+			byte[] samples = Ramp(1000);
+			MySound sound = Sound(samples, true);
+			long stopped = 0;
+			byte[] played = Device(player =>
+			{
+				player.Play(sound);
+				Thread.Sleep(300);
+				player.Stop(sound);
+				player.Wait(sound);
+				stopped = new FileInfo(Environment.GetEnvironmentVariable("WAVEOUT_FILE")).Length;
+				Thread.Sleep(300);
+			});
+			Assert.Equal(stopped, played.Length);
+			// Each turn follows the last with nothing between.
+			int turns = played.Length / samples.Length;
+			Assert.True(turns > 1);
+			Assert.Equal(Enumerable.Repeat(samples, turns).SelectMany(b => b), played);
+		}
+
+		[Fact]
 		public void SoundsPlayedTogetherAreAddedAroundSilenceAndClamped()
 		{
 			// Both repeat every four samples, so the sum keeps its pattern whichever buffer the
