@@ -177,11 +177,19 @@ namespace SoundPPCLibray
 			// normally.
 			if (IsPlaying(reader))
 			{
-				// Stopping only marks the sound. It is neither added again nor restarted here, so
-				// playback resumes on a later Play call once the mixer has removed the entry.
+				// Restarting rewinds the sound to its first sample, under the lock the mixer takes.
 				if (restart)
 				{
-					StopSound(reader);
+					lock (myPlayingSounds.SyncRoot)
+					{
+						foreach (MySoundData soundData in myPlayingSounds)
+						{
+							if (soundData.myReader == reader)
+							{
+								soundData.Rewind();
+							}
+						}
+					}
 				}
 				return true;
 			}

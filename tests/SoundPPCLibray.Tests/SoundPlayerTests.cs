@@ -142,6 +142,27 @@ namespace SoundPPCLibray.Tests
 		}
 
 		[Fact]
+		public void PlayRestartsAPlayingSoundOnlyWhenAsked()
+		{
+			byte[] samples = Ramp(22050);
+			MySound sound = Sound(samples, false);
+			byte[] played = Device(player =>
+			{
+				player.Play(sound);
+				Thread.Sleep(200);
+				Assert.True(player.Play(sound, false));
+				Thread.Sleep(200);
+				Assert.True(player.Play(sound, true));
+				player.Wait(sound);
+			});
+			// What was played up to the restart, then the whole sound once more.
+			int restart = played.Length - samples.Length;
+			Assert.True(restart > 0);
+			Assert.Equal(samples.Take(restart), played.Take(restart));
+			Assert.Equal(samples, played.Skip(restart));
+		}
+
+		[Fact]
 		public void SoundsPlayedTogetherAreAddedAroundSilenceAndClamped()
 		{
 			// Both repeat every four samples, so the sum keeps its pattern whichever buffer the
