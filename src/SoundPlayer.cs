@@ -436,6 +436,9 @@ namespace SoundPPCLibray
 				}
 				myMixerThread = null;
 			}
+			// Handles the buffer-done messages that the reset posted, so the headers it returned
+			// are back in the free queue before the window is disposed.
+			Application.DoEvents();
 			if (myWaveHdrFreeQueue != null)
 			{
 				while (myWaveHdrFreeQueue.Count > 0)
