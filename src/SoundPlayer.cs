@@ -693,6 +693,12 @@ namespace SoundPPCLibray
 							soundData.myOffset += readSize;
 							needClear = false;
 						}
+						else
+						{
+							// A reader that can no longer read, such as a disposed one, ends the
+							// sound.
+							soundData.Stop();
+						}
 					}
 
 					if (soundData.myOffset >= soundData.mySize)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using SoundPPCLibray;
 using Xunit;
 
@@ -32,7 +33,12 @@ namespace SoundPPCLibray.Tests
 			Assert.Throws<ArgumentOutOfRangeException>(() => storage.AddSound("broken", "broken.wav", false));
 			Assert.Null(storage["broken"]);
 
+			// Cleared while it plays over and over, the sound leaves the player.
+			SoundPlayer player = new SoundPlayer();
+			player.Play(sound);
 			storage.ClearSounds();
+			Assert.True(Task.Run(() => player.Wait(sound)).Wait(2000));
+			player.Dispose();
 			Assert.Null(storage["kept"]);
 			Assert.False(reader.Read(read, 0, samples.Length));
 		}
