@@ -178,16 +178,15 @@ namespace SoundPPCLibray
 			if (IsPlaying(reader))
 			{
 				// Restarting rewinds the sound to its first sample, under the lock the mixer takes.
-				if (restart)
+				// A sound that is stopped and not yet removed by the mixer starts again the same way.
+				lock (myPlayingSounds.SyncRoot)
 				{
-					lock (myPlayingSounds.SyncRoot)
+					foreach (MySoundData soundData in myPlayingSounds)
 					{
-						foreach (MySoundData soundData in myPlayingSounds)
+						if (soundData.myReader == reader && (restart || soundData.myStop))
 						{
-							if (soundData.myReader == reader)
-							{
-								soundData.Rewind();
-							}
+							soundData.Rewind();
+							soundData.myStop = false;
 						}
 					}
 				}

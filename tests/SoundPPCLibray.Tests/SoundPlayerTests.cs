@@ -192,6 +192,17 @@ namespace SoundPPCLibray.Tests
 				Assert.True(player.Wait(sound));
 			});
 			Assert.True(played.Length < samples.Length);
+
+			// Played again before the mixer has let it go, a stopped sound starts from its beginning.
+			played = Device(player =>
+			{
+				player.Play(sound);
+				Thread.Sleep(300);
+				player.Stop(sound);
+				Assert.True(player.Play(sound, false));
+				player.Wait(sound);
+			});
+			Assert.Equal(samples, played.Skip(played.Length - samples.Length));
 		}
 
 		[Fact]
