@@ -252,7 +252,7 @@ namespace SoundPPCLibray
 		{
 			// Must match the 11025 Hz that MyWavStreamReader accepts, because samples are copied
 			// without resampling.
-			const int SamleRate = 11025;
+			const int SampleRate = 11025;
 
 			CloseDevice();
 
@@ -267,7 +267,7 @@ namespace SoundPPCLibray
 						myWaveBufferSize = myReadBufferSize * mySampleSize;
 						// The return value is passed through as-is, so only a non-zero handle
 						// stops the search.
-						myWaveOutHandle = OpenWaveOutDevice((i == 2), k * SamleRate, j * 8);
+						myWaveOutHandle = OpenWaveOutDevice((i == 2), k * SampleRate, j * 8);
 						if (myWaveOutHandle != (IntPtr)0)
 						{
 							return;
@@ -301,14 +301,13 @@ namespace SoundPPCLibray
 			{
 				ushort numChannels = (ushort)(stereo ? 2 : 1);
 				ushort sampleSize = (ushort)(numChannels * bitPerSample / 8);
-				// This is bytes per second, not milliseconds. For example, 11025 * 1 = 11025.
-				uint msPerSec = (uint)(samplesPerSec * sampleSize);
+				uint avgBytesPerSec = (uint)(samplesPerSec * sampleSize);
 				
 				MyWaveOut.MyWAVEFORMATEX waveFormat = new MyWaveOut.MyWAVEFORMATEX();
 				waveFormat.wFormatTag = (ushort)MyWaveOut.WAVE_FORMAT_PCM;
 				waveFormat.nChannels = numChannels;
 				waveFormat.nSamplesPerSec = (uint)samplesPerSec;
-				waveFormat.nAvgBytesPerSec = msPerSec;
+				waveFormat.nAvgBytesPerSec = avgBytesPerSec;
 				waveFormat.nBlockAlign = sampleSize;
 				waveFormat.wBitsPerSample = (ushort)bitPerSample;
 
