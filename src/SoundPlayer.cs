@@ -578,13 +578,13 @@ namespace SoundPPCLibray
 			unsafe
 			{
 				int* pint = (int *)waveHdr.ToPointer();
-				uint* pbyte = (uint *)(*(int *)pint);
+				uint* pDWord = (uint *)(*pint);
 				// 0x80 is silence for unsigned 8-bit PCM, so the buffer starts as silence, not as
 				// zero.
 				int DWordCount = myWaveBufferSize >> 2;
 				while (DWordCount-- > 0)
 				{
-					*pbyte++ = 0x80808080;
+					*pDWord++ = 0x80808080;
 				}
 			}
 			
@@ -610,7 +610,7 @@ namespace SoundPPCLibray
 								fixed (byte* fixedMixerBuffer = myMixerBuffer)
 								{
 									int* pint = (int *)waveHdr.ToPointer();
-									byte *pByteDest = (byte *)(*(int *)pint);
+									byte *pByteDest = (byte *)(*pint);
 									
 									// For 1 byte per sample, the first sound is copied as DWORDs,
 									// then any trailing readSize % 4 bytes are copied singly.
