@@ -32,7 +32,7 @@ namespace SoundPPCLibray
 				return false;
 			}
 
-			if (myStream.Length < 44)
+			if (myStream.Length < MyWaveOut.WF_OFFSET_DATA)
 			{
 				return false;
 			}
@@ -75,7 +75,7 @@ namespace SoundPPCLibray
 			AudioFormat.nBlockAlign = ReadUshort();
 			AudioFormat.wBitsPerSample = ReadUshort();
 
-			if (AudioFormat.wFormatTag != 1 ||
+			if (AudioFormat.wFormatTag != MyWaveOut.WAVE_FORMAT_PCM ||
 				AudioFormat.nChannels != 1 ||
 				AudioFormat.nSamplesPerSec != 11025 ||
 				AudioFormat.wBitsPerSample != 8 ||
