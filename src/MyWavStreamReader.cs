@@ -46,7 +46,7 @@ namespace SoundPPCLibray
 				return false;
 			}
 			// The declared RIFF length must fit inside the stream after the 8-byte RIFF header.
-			if ((long)Len > myStream.Length - 8)
+			if (Len > myStream.Length - 8)
 			{
 				return false;
 			}
@@ -94,7 +94,7 @@ namespace SoundPPCLibray
 			// Read offsets are relative to here, the first sample byte.
 			mDataOffset = (int)myStream.Position;
 
-			return (myDataLen > 0 ? true : false);
+			return (myDataLen > 0);
 		}
 
 		public int Size()
